@@ -744,7 +744,7 @@ internal sealed class EliteClient : IDisposable
             _state.OnTrackDisplayDelaySeconds = 0;
             // When a passing arrives while the flag reads READY or stopped, the flag is forced to
             // GREEN, on the basis that the race is now running.
-            if (_state.RaceFlag.Contains("READY", StringComparison.OrdinalIgnoreCase) || StatusTools.FromFlag(_state.RaceFlag, _state.RemainingLaps) == RaceClockStatus.Stopped)
+            if (_state.RaceFlag.Contains("READY", StringComparison.OrdinalIgnoreCase) || StatusTools.FromFlag(_state.RaceFlag, _state.RemainingLaps) == RaceStatus.Stop)
             {
                 _state.RaceFlag = "GREEN";
             }
@@ -1175,7 +1175,7 @@ internal sealed class EliteClient : IDisposable
         else if (value.ValueKind == JsonValueKind.String)
         {
             values.AddRange((value.GetString() ?? "")
-                .Split(new[] { '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+                .Split(new[] { '\r', '\n', ',', ';' }, StringSplitOptions.RemoveEmptyEntries).Select(part => part.Trim()));
         }
 
         values = values

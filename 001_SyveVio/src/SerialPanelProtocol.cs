@@ -1,9 +1,5 @@
 namespace SyveVio;
 
-enum SerialPanelKind { Pharos, Alge, TagHeuer }
-enum SerialIdleMode { Time, Temperature, Clear, Custom }
-enum SerialRaceMode { Off, Time, Laps, TimeAndLaps, Passings, LegacyRemainingLaps }
-
 sealed class SerialPanelSettings
 {
     public SerialPanelKind Type { get; set; }
