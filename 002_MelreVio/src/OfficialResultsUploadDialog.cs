@@ -926,7 +926,7 @@ internal sealed class OfficialResultsUploadDialog : Form
         return baseUrl + "/tracking/api/" + endpoint;
     }
 
-    private static string BuildApiUrl(string apiUrl, string action)
+    internal static string BuildApiUrl(string apiUrl, string action)
     {
         var separator = apiUrl.Contains('?') ? '&' : '?';
         return $"{apiUrl}{separator}action={Uri.EscapeDataString(action)}";

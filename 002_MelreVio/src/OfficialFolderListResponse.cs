@@ -1,0 +1,6 @@
+namespace MelreVio;
+
+internal sealed class OfficialFolderListResponse
+{
+    public List<OfficialFolderOption>? Folders { get; set; }
+}
