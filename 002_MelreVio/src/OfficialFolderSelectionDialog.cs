@@ -37,7 +37,7 @@ internal sealed class OfficialFolderSelectionDialog : Form
         var hint = new Label { Dock = DockStyle.Fill, Text = "Choisis un dossier existant ou saisis le nom d'un nouveau dossier.", TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(188, 210, 232), Font = new Font("Segoe UI", 10F, FontStyle.Bold) };
         panel.Controls.Add(hint, 0, 0);
         panel.SetColumnSpan(hint, 2);
-        AddLabel(panel, 1, "Dossier");
+        OfficialResultsUploadDialog.AddLabel(panel, 1, "Dossier");
         _folderSelect.Dock = DockStyle.Fill;
         _folderSelect.DropDownStyle = ComboBoxStyle.DropDown;
         _folderSelect.BackColor = Color.FromArgb(234, 248, 255);
@@ -58,7 +58,7 @@ internal sealed class OfficialFolderSelectionDialog : Form
         }
 
         panel.Controls.Add(_folderSelect, 1, 1);
-        AddLabel(panel, 2, "Lieu");
+        OfficialResultsUploadDialog.AddLabel(panel, 2, "Lieu");
         _venue.Dock = DockStyle.Fill;
         _venue.BackColor = Color.FromArgb(234, 248, 255);
         _venue.ForeColor = Color.FromArgb(5, 18, 42);
@@ -105,17 +105,5 @@ internal sealed class OfficialFolderSelectionDialog : Form
             : _folders.FirstOrDefault(item => item.MatchesText(text)) ?? new OfficialFolderOption { Id = "", FolderName = text, VenueName = _venue.Text.Trim() };
         DialogResult = DialogResult.OK;
         Close();
-    }
-
-    private static void AddLabel(TableLayoutPanel panel, int row, string text)
-    {
-        panel.Controls.Add(new Label
-        {
-            Text = text,
-            Dock = DockStyle.Fill,
-            TextAlign = ContentAlignment.MiddleLeft,
-            ForeColor = Color.FromArgb(188, 210, 232),
-            Font = new Font("Segoe UI", 10F, FontStyle.Bold)
-        }, 0, row);
     }
 }

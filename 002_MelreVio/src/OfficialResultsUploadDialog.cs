@@ -457,7 +457,7 @@ internal sealed class OfficialResultsUploadDialog : Form
         }
     }
 
-    private static void AddLabel(TableLayoutPanel form, int row, string text)
+    internal static void AddLabel(TableLayoutPanel form, int row, string text)
     {
         form.Controls.Add(new Label
         {
