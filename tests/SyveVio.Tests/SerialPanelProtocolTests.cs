@@ -1,6 +1,10 @@
 using System.Diagnostics;
 using System.Text;
 
+// Xvfb refuses now and then one of two X connections opened at the same instant; the test host and
+// the self-test's process each open one, so the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SyveVio.Tests;
 
 public sealed class SerialPanelProtocolTests
