@@ -134,7 +134,7 @@ internal sealed class LedPanelForm : Form
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         var state = _state;
         var now = DateTime.Now;
-        var status = StatusTools.FromFlag(state.RaceFlag, state.RemainingLaps);
+        var status = _status;
         float w = ClientSize.Width, h = ClientSize.Height;
 
         if (state.RaceFlag.Contains("READY", StringComparison.OrdinalIgnoreCase))
