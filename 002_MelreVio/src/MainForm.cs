@@ -120,7 +120,7 @@ internal sealed class MainForm : Form
 
     private static void AddRow(TableLayoutPanel panel, int row, string label, Control box)
     {
-        panel.Controls.Add(new Label { Text = label, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(188, 210, 232), Font = new Font("Segoe UI", 10F, FontStyle.Bold) }, 0, row);
+        OfficialResultsUploadDialog.AddLabel(panel, row, label);
         box.Dock = DockStyle.Fill;
         box.BackColor = Color.FromArgb(234, 248, 255);
         box.ForeColor = Color.FromArgb(5, 18, 42);
