@@ -6,7 +6,9 @@ that it reads again at every command, so editing the file moves the race on.
     python3 stubs/elite_server.py stubs/data/race.txt [--port 14000]
 
 Commands, one per CRLF line: "$3" answers the RACE INFORMATION block, "$1" the RESULTS block,
-"$8" a PASSING block with the header and only the passing lines this connection hasn't had yet.
+"$8" a PASSING block with the header and only the passing lines this connection hasn't had yet,
+or an empty PASSING block (its BEGIN and END lines only) when none is new: EliteClient turns a
+READY or STOP flag to GREEN on any passing block that holds a line, the header included.
 EliteClient asks "$3" only when it connects, so a race information line that differs from the one
 this connection last had is sent before the answer to any command.
 
@@ -58,7 +60,8 @@ class EliteHandler(socketserver.StreamRequestHandler):
                 # A shorter passing list is a new race: its passings are all new.
                 if len(lines) < passings_sent:
                     passings_sent = 0
-                reply += block("PASSING", header + lines[passings_sent:])
+                new_lines = lines[passings_sent:]
+                reply += block("PASSING", header + new_lines if new_lines else [])
                 passings_sent = len(lines)
             self.wfile.write(reply.encode("utf-8"))
 

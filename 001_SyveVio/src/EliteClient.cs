@@ -1362,7 +1362,7 @@ internal sealed class EliteClient : IDisposable
         return false;
     }
 
-    private static bool IsStartPassingValue(string value)
+    internal static bool IsStartPassingValue(string value)
     {
         var normalized = Normalize(value);
         // "START" and "MAN" count as both start and finish, and the B/C channel codes are accepted

@@ -155,7 +155,7 @@ internal sealed class SerialPanelPage : Control
     }
 
     private static bool IsStart(RaceState state, string point) =>
-        string.Equals(point.Trim(), "START", StringComparison.OrdinalIgnoreCase) || Named(state.OnTrackStartChannels, point);
+        EliteClient.IsStartPassingValue(point) || Named(state.OnTrackStartChannels, point);
 
     private static bool IsFinish(RaceState state, string point) =>
         EliteClient.IsFinishPassingValue(point) || Named(state.OnTrackFinishChannels, point);

@@ -93,6 +93,9 @@ public sealed class SerialPanelPageTests
             settings.RaceMode = SerialRaceMode.FinishPassing;
             state.Passings.RemoveAt(1);
             AssertSent(pty, page, state, "5");
+
+            settings.RaceMode = SerialRaceMode.StartPassing;
+            AssertSent(pty, page, Race(Passing("7", "FINISH"), Passing("6", "DEPART")), "6");
         }
         finally
         {
