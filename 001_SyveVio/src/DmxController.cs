@@ -6,6 +6,7 @@ internal sealed class DmxController : IDisposable
 {
     private readonly PanelConfig _config;
     private readonly object _sync = new();
+    private readonly object _portSync = new();
     /// <summary>
     /// One slot per rule, matching the eight status flags; a rule index at or beyond eight would
     /// fall outside these arrays.
@@ -131,12 +132,16 @@ internal sealed class DmxController : IDisposable
     private void Pulse(int index, DmxRule rule)
     {
         CancellationTokenSource cts;
+        CancellationToken token;
         lock (_sync)
         {
             _pulseTokens[index]?.Cancel();
             _pulseTokens[index]?.Dispose();
             cts = new CancellationTokenSource();
             _pulseTokens[index] = cts;
+            // The token is taken now: a newer pulse disposes this source while it may still be
+            // sending, and reading Token from a disposed source throws.
+            token = cts.Token;
             _activeRules[index] = true;
             SetChannelValue(rule, true);
         }
@@ -147,7 +152,7 @@ internal sealed class DmxController : IDisposable
             try
             {
                 SendFrame();
-                await Task.Delay(TimeSpan.FromSeconds(rule.DurationSeconds), cts.Token);
+                await Task.Delay(TimeSpan.FromSeconds(rule.DurationSeconds), token);
 
                 lock (_sync)
                 {
@@ -208,34 +213,39 @@ internal sealed class DmxController : IDisposable
         var port = _config.DmxPort.Trim();
         if (port.Length == 0) throw new InvalidOperationException("COM port missing");
 
-        byte[] frame;
-        // The frame is copied under the lock so the serial write, which can take up to the write
-        // timeout, never holds the lock while other threads edit channel values.
-        lock (_sync) frame = _dmxFrame.ToArray();
+        // Sends from several pulses wait for one another: a port already open cannot be opened
+        // again, and the frame copied last is the one written last.
+        lock (_portSync)
+        {
+            byte[] frame;
+            // The frame is copied under _sync so the serial write, which can take up to the write
+            // timeout, never holds _sync while other threads edit channel values.
+            lock (_sync) frame = _dmxFrame.ToArray();
 
-        using var serial = new SerialPort(port, _config.DmxBaudRate, Parity.None, 8, StopBits.Two)
-        {
-            Handshake = Handshake.None,
-            WriteTimeout = 900,
-            ReadTimeout = 100,
-            DtrEnable = false,
-            RtsEnable = false
-        };
-        serial.Open();
-        try
-        {
-            // The break followed by a short mark starts a DMX packet; the receiver treats the next
-            // byte as the start code. A port that cannot set break state still gets the frame
-            // written.
-            serial.BreakState = true;
-            Thread.Sleep(1);
-            serial.BreakState = false;
-            Thread.Sleep(1);
+            using var serial = new SerialPort(port, _config.DmxBaudRate, Parity.None, 8, StopBits.Two)
+            {
+                Handshake = Handshake.None,
+                WriteTimeout = 900,
+                ReadTimeout = 100,
+                DtrEnable = false,
+                RtsEnable = false
+            };
+            serial.Open();
+            try
+            {
+                // The break followed by a short mark starts a DMX packet; the receiver treats the
+                // next byte as the start code. A port that cannot set break state still gets the
+                // frame written.
+                serial.BreakState = true;
+                Thread.Sleep(1);
+                serial.BreakState = false;
+                Thread.Sleep(1);
+            }
+            catch
+            {
+            }
+            serial.Write(frame, 0, frame.Length);
         }
-        catch
-        {
-        }
-        serial.Write(frame, 0, frame.Length);
     }
 
     private void Publish(string text)

@@ -22,6 +22,7 @@ internal sealed class EliteClient : IDisposable
     private readonly PanelConfig _config;
     private readonly CancellationTokenSource _disposeCts = new();
     private readonly object _streamLock = new();
+    private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly object _stateLock = new();
     private readonly object _cycleLock = new();
     private readonly SynchronizationContext? _syncContext;
@@ -239,8 +240,7 @@ internal sealed class EliteClient : IDisposable
         var endpoint = ServerEndpoint();
         PublishConnection("Server sync " + endpoint.Host);
         // The 6 s timeout bounds each request. A timeout surfaces as a TaskCanceledException,
-        // which the catch below rethrows as an OperationCanceledException and which ends the poll
-        // loop.
+        // which the catches below report as "Server offline" like any other failed poll.
         using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(6) };
         if (!string.IsNullOrWhiteSpace(_config.ServerToken))
         {
@@ -269,7 +269,7 @@ internal sealed class EliteClient : IDisposable
                     PublishConnection($"Server OK {lastSuccess:HH:mm:ss} | {state.Results.Count} rows | {state.Passings.Count} passings");
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (token.IsCancellationRequested)
             {
                 // This lets cancellation escape to ConnectLoop instead of being reported as
                 // "Server offline".
@@ -369,6 +369,9 @@ internal sealed class EliteClient : IDisposable
     private async Task ReadLoop(NetworkStream stream, CancellationToken token)
     {
         var bytes = new byte[8192];
+        // One decoder per connection keeps the first bytes of a multi-byte UTF-8 character that a
+        // read splits until the next read brings the rest.
+        var decoder = Encoding.UTF8.GetDecoder();
         while (!token.IsCancellationRequested)
         {
             var count = await stream.ReadAsync(bytes, token);
@@ -379,9 +382,9 @@ internal sealed class EliteClient : IDisposable
                 break;
             }
 
-            // Decoding each chunk separately can split a multi-byte UTF-8 character across two
-            // reads.
-            _buffer += Encoding.UTF8.GetString(bytes, 0, count);
+            var chars = new char[decoder.GetCharCount(bytes, 0, count)];
+            decoder.GetChars(bytes, 0, count, chars, 0);
+            _buffer += new string(chars);
             if (_buffer.Length > 200000)
             {
                 // The buffer is capped at 200,000 characters by keeping only the last 50,000. A
@@ -413,7 +416,17 @@ internal sealed class EliteClient : IDisposable
         var data = Encoding.ASCII.GetBytes(command + "\r\n");
         try
         {
-            await stream.WriteAsync(data, token);
+            // The request loop and the startup burst send at the same time, and a network stream
+            // takes one write at a time.
+            await _sendLock.WaitAsync(token);
+            try
+            {
+                await stream.WriteAsync(data, token);
+            }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
         catch
         {
@@ -1470,7 +1483,7 @@ internal sealed class EliteClient : IDisposable
         // As in ParseDurationMs, a value below 1000 is seconds and one of 1000 or more is
         // milliseconds. For example, 83.456 gives "1:23.456", and 3,725,000 gives "1:02:05", which
         // drops the milliseconds.
-        var time = TimeSpan.FromMilliseconds(seconds < 1000 ? (long)(seconds * 1000) : (long)seconds);
+        var time = TimeSpan.FromMilliseconds(seconds < 1000 ? (long)Math.Round(seconds * 1000) : (long)seconds);
         if (time.TotalHours >= 1)
         {
             return FormatHourTime(time);

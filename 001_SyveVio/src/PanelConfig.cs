@@ -96,7 +96,8 @@ internal sealed class PanelConfig
     {
         // Clamp before writing so the saved file always holds values that reload unchanged.
         Normalize();
-        File.WriteAllText(ConfigPath, $"""
+        // Invariant formatting writes a negative Left or Top with the ASCII minus that ReadInt parses.
+        File.WriteAllText(ConfigPath, FormattableString.Invariant($"""
 # SyveVio configuration
 DataSource={DataSource}
 EliteHost={EliteHost}
@@ -133,7 +134,7 @@ DmxEnabled={DmxEnabled}
 DmxPort={DmxPort}
 DmxBaudRate={DmxBaudRate}
 {DmxRulesIni()}
-""", Encoding.UTF8);
+"""), Encoding.UTF8);
     }
 
     private void Normalize()

@@ -118,6 +118,7 @@ internal sealed class RelayController : IDisposable
     private void Pulse(int index, RelayRule rule)
     {
         CancellationTokenSource cts;
+        CancellationToken token;
         lock (_sync)
         {
             // A new pulse on the same relay cancels the previous one, so the output stays on for
@@ -126,6 +127,9 @@ internal sealed class RelayController : IDisposable
             _pulseTokens[index]?.Dispose();
             cts = new CancellationTokenSource();
             _pulseTokens[index] = cts;
+            // The token is taken now: a newer pulse disposes this source while it may still be
+            // sending, and reading Token from a disposed source throws.
+            token = cts.Token;
             _activeRelays[index] = true;
         }
 
@@ -137,7 +141,7 @@ internal sealed class RelayController : IDisposable
                 SendRelay(index, ActiveCoilState(rule));
                 // If cancelled here the idle frame is not sent; whoever cancelled owns the relay's
                 // next state.
-                await Task.Delay(TimeSpan.FromSeconds(rule.DurationSeconds), cts.Token);
+                await Task.Delay(TimeSpan.FromSeconds(rule.DurationSeconds), token);
                 SendRelay(index, IdleCoilState(rule));
                 lock (_sync)
                 {

@@ -65,4 +65,44 @@ public sealed class ControllerTests
         Assert.InRange(watch.ElapsedMilliseconds, 900, 4000);
         Assert.Equal(new byte[513], frames.Skip(513));
     }
+
+    [Fact]
+    public void RelayTriggeredAgainMidPulseStaysOnWithoutError()
+    {
+        using var pty = new PtyPair();
+        var config = new PanelConfig { RelayEnabled = true, RelayPort = pty.PortName };
+        (config.RelayRules[2].Enabled, config.RelayRules[2].Function) = (true, RelayFunction.Red);
+        using var relay = new RelayController(config);
+        var messages = new List<string>();
+        relay.StatusChanged += status => { lock (messages) messages.Add(status.Message); };
+
+        relay.Trigger(RelayFunction.Red);
+        relay.Trigger(RelayFunction.Red);
+
+        pty.WaitForBytes(8);
+        Thread.Sleep(600);
+        lock (messages) Assert.DoesNotContain(messages, message => message.Contains("error"));
+        Assert.True(relay.CurrentStatus.ActiveRelays[2]);
+    }
+
+    [Fact]
+    public void DmxRulesTriggeredAgainMidPulseStayOnWithoutError()
+    {
+        using var pty = new PtyPair();
+        var config = new PanelConfig { DmxEnabled = true, DmxPort = pty.PortName };
+        foreach (var (rule, channel) in new[] { (config.DmxRules[0], 5), (config.DmxRules[3], 9) })
+            (rule.Enabled, rule.Function, rule.Channel, rule.ActiveValue) = (true, RelayFunction.Yellow, channel, 255);
+        using var dmx = new DmxController(config);
+        var messages = new List<string>();
+        dmx.StatusChanged += status => { lock (messages) messages.Add(status.Message); };
+
+        dmx.Trigger(RelayFunction.Yellow);
+        dmx.Trigger(RelayFunction.Yellow);
+
+        var frames = pty.WaitForBytes(4 * 513);
+        Thread.Sleep(300);
+        lock (messages) Assert.DoesNotContain(messages, message => message.Contains("error"));
+        Assert.Equal(new[] { true, false, false, true }, dmx.CurrentStatus.ActiveRelays.Take(4));
+        Assert.Equal(new byte[] { 255, 255 }, new[] { frames[frames.Length - 513 + 5], frames[frames.Length - 513 + 9] });
+    }
 }

@@ -124,6 +124,31 @@ public sealed class EliteClientTests
             state.Passings.Select(p => $"{p.Point}|{p.Number}|{p.Name}|{p.LapTime}|{p.At.ToUniversalTime():HH:mm:ss}"));
     }
 
+    [Fact]
+    public void ServerPollPastTheTimeoutShowsOffline()
+    {
+        // The listener never answers, so each poll runs into the 6 s request timeout.
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        try
+        {
+            var config = new PanelConfig { DataSource = "Server", ServerUrl = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/", ReconnectSeconds = 1 };
+            var statuses = new BlockingCollection<string>();
+            using var client = new EliteClient(config);
+            client.ConnectionChanged += statuses.Add;
+            client.Start();
+            var watch = Stopwatch.StartNew();
+            var offline = false;
+            while (!offline && watch.ElapsedMilliseconds < 9000)
+                offline = statuses.TryTake(out var status, 500) && status.StartsWith("Server offline", StringComparison.Ordinal);
+            Assert.True(offline);
+        }
+        finally
+        {
+            listener.Stop();
+        }
+    }
+
     private static (RaceState State, string FirstCommand) RunSocket(string payload, int[] cuts)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
