@@ -741,7 +741,7 @@ internal sealed class OfficialResultsUploadDialog : Form
             // returns early.
             if (_target.IsTracking)
             {
-                await UploadTrackingOfficialResultAsync(destination, folder, title, path, pdfUploadPath, signature, signatureUploadPath, hasSignature, signedAt).ConfigureAwait(false);
+                await UploadTrackingOfficialResultAsync(destination, folder, title, path, pdfUploadPath, signature, signatureUploadPath, hasSignature, signedAt);
                 _log("PDF officiel Tracking envoye: " + title);
                 _state.Text = "PDF envoye.";
                 DialogResult = DialogResult.OK;
@@ -794,8 +794,8 @@ internal sealed class OfficialResultsUploadDialog : Form
                 form.Add(signatureContent, "signatureFile", signatureName);
             }
 
-            using var response = await http.PostAsync(url, form).ConfigureAwait(false);
-            var body = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+            using var response = await http.PostAsync(url, form);
+            var body = await response.Content.ReadAsStringAsync();
             if (!response.IsSuccessStatusCode)
             {
                 throw new InvalidOperationException($"HTTP {(int)response.StatusCode}: {body}");

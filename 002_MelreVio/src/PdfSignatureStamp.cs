@@ -40,10 +40,12 @@ internal static class PdfSignatureStamp
         var pageBox = ResolvePageBox(objects, pageObject.Id);
         var pageRotation = ResolvePageRotation(objects, pageObject.Id);
 
-        var mask = BuildStampMask(signaturePath, widthPercent, heightPercent, signedAt);
+        var mask = BuildStampMask(signaturePath, pageBox, pageRotation, widthPercent, heightPercent, signedAt);
         var content = BuildStampContent(mask, pageBox, pageRotation, xPercent, yPercent, widthPercent, heightPercent);
-        // The new content stream takes the next free id after every parsed object.
-        var contentId = objects.Keys.Max() + 1;
+        // The new content stream takes the next free id after every parsed object and after the
+        // last trailer's /Size, which also counts objects kept in compressed object streams.
+        var size = FindLastMatch(text, @"/Size\s+(\d+)");
+        var contentId = Math.Max(objects.Keys.Max() + 1, size is "" ? 0 : int.Parse(size, CultureInfo.InvariantCulture));
         var pageBody = AddContentToPage(pageObject.Body, contentId);
         // Incremental updates append a fresh trailer, so the last match is the one in force. The
         // new trailer must repeat the same /Root.
@@ -210,12 +212,13 @@ internal static class PdfSignatureStamp
         return new PdfBox(left, bottom, Math.Abs(right - left), Math.Abs(top - bottom));
     }
 
-    private static PdfImageMask BuildStampMask(string signaturePath, double widthPercent, double heightPercent, DateTimeOffset signedAt)
+    private static PdfImageMask BuildStampMask(string signaturePath, PdfBox page, int rotation, double widthPercent, double heightPercent, DateTimeOffset signedAt)
     {
-        // The bitmap aspect follows the placement box but is limited to 1.8-8. For example, width
-        // 0.30 and height 0.10 give ratio 3, so height = 1200/3 = 400 px. The 0.01 floor avoids
-        // division by zero.
-        var pageToStampRatio = Math.Clamp(widthPercent / Math.Max(0.01, heightPercent), 1.8, 8.0);
+        // The bitmap aspect follows the placement box on the visible page but is limited to 1.8-8.
+        // For example, width 0.30 and height 0.10 of a square page give ratio 3, so height =
+        // 1200/3 = 400 px. The 0.01 floor avoids division by zero.
+        var visibleAspect = rotation is 90 or 270 ? page.Height / page.Width : page.Width / page.Height;
+        var pageToStampRatio = Math.Clamp(widthPercent * visibleAspect / Math.Max(0.01, heightPercent), 1.8, 8.0);
         const int width = 1200;
         // The height is kept within 180-520 px, whatever the ratio.
         var height = Math.Clamp((int)Math.Round(width / pageToStampRatio), 180, 520);

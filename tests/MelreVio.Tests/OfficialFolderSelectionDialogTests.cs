@@ -39,7 +39,7 @@ public sealed class OfficialFolderSelectionDialogTests
         return dialog.SelectedFolder;
     }
 
-    private static T Find<T>(Control parent) where T : Control => All(parent).OfType<T>().First();
+    internal static T Find<T>(Control parent) where T : Control => All(parent).OfType<T>().First();
 
     private static IEnumerable<Control> All(Control parent) => parent.Controls.Cast<Control>().SelectMany(child => All(child).Prepend(child));
 }

@@ -47,16 +47,9 @@ public sealed class PdfSignatureStampTests : IDisposable
     {
         var input = Path.Combine(_dir, "in.pdf");
         var output = Path.Combine(_dir, "out.pdf");
-        var signature = Path.Combine(_dir, "signature.png");
+        var signature = WriteSignature();
         var original = MinimalPdf(rotate);
         File.WriteAllBytes(input, original);
-        using (var bitmap = new Bitmap(300, 100))
-        using (var graphics = Graphics.FromImage(bitmap))
-        {
-            graphics.Clear(Color.White);
-            graphics.FillRectangle(Brushes.Black, 20, 30, 260, 40);
-            bitmap.Save(signature, ImageFormat.Png);
-        }
 
         PdfSignatureStamp.CreateStampedPdf(input, output, signature, 1, 0.5, 0.1, 0.4, 0.2, DateTimeOffset.Now);
 
@@ -91,6 +84,77 @@ public sealed class PdfSignatureStampTests : IDisposable
         }
         Assert.True(InkIn(0.5, 0.1, 0.9, 0.3) > 100);
         Assert.Equal(0, InkIn(0.45, 0.35, 1, 1));
+    }
+
+    /// <summary>
+    /// A 300 x 100 px white sheet with a black 260 x 40 px bar, so the cleaned signature is the bar
+    /// with an 8 px margin.
+    /// </summary>
+    private string WriteSignature()
+    {
+        var signature = Path.Combine(_dir, "signature.png");
+        using var bitmap = new Bitmap(300, 100);
+        using (var graphics = Graphics.FromImage(bitmap))
+        {
+            graphics.Clear(Color.White);
+            graphics.FillRectangle(Brushes.Black, 20, 30, 260, 40);
+        }
+        bitmap.Save(signature, ImageFormat.Png);
+        return signature;
+    }
+
+    [Fact]
+    public void StampKeepsTheSignatureBarItsOwnShapeOnAPortraitPage()
+    {
+        var input = Path.Combine(_dir, "in.pdf");
+        var output = Path.Combine(_dir, "out.pdf");
+        File.WriteAllBytes(input, MinimalPdf());
+
+        // The box is 120 x 30 pt on the 200 x 300 pt page.
+        PdfSignatureStamp.CreateStampedPdf(input, output, WriteSignature(), 1, 0.1, 0.1, 0.6, 0.1, DateTimeOffset.Now);
+
+        using var document = DocLib.Instance.GetDocReader(output, new PageDimensions(2.0));
+        using var page = document.GetPageReader(0);
+        var pixels = page.GetImage();
+        var width = page.GetPageWidth();
+        var rows = Enumerable.Range(60, 60)
+            .Select(y => Enumerable.Range(40, 240).Count(x => pixels[(y * width + x) * 4 + 3] > 128)).ToList();
+        var barWidth = rows.Max();
+        var barHeight = rows.Count(ink => ink >= barWidth * 0.9);
+        // The bar is 260 x 40 px, so drawn undistorted it is 6.5 times as wide as it is high.
+        Assert.InRange((double)barWidth / barHeight, 5.5, 7.5);
+    }
+
+    [Fact]
+    public void StampTakesAnIdAboveTheObjectsOfACompressedObjectStream()
+    {
+        // Objects 1 to 4 as in MinimalPdf, then object 6, an object stream holding the document
+        // information as object 7, and object 5, the cross-reference stream.
+        var latin1 = Encoding.GetEncoding(28591);
+        var pdf = new StringBuilder(latin1.GetString(MinimalPdf()));
+        pdf.Length = pdf.ToString().IndexOf("xref\n", StringComparison.Ordinal);
+        var offsets = Regex.Matches(pdf.ToString(), @"(?m)^\d+ 0 obj").Cast<Match>().Select(match => match.Index).ToList();
+        const string members = "7 0 << /Title (Finale) >>";
+        var objectStream = pdf.Length;
+        pdf.Append($"6 0 obj\n<< /Type /ObjStm /N 1 /First 4 /Length {members.Length} >>\nstream\n{members}\nendstream\nendobj\n");
+        var xrefStream = pdf.Length;
+        // Each entry is a type byte and two 2-byte fields: offset and generation, or, for type 2,
+        // the object stream and the index in it.
+        var entries = new[] { (0, 0, 65535) }.Concat(offsets.Select(offset => (1, offset, 0)))
+            .Concat(new[] { (1, xrefStream, 0), (1, objectStream, 0), (2, 6, 0) });
+        var data = string.Concat(entries.Select(e => $"{(char)e.Item1}{(char)(e.Item2 >> 8)}{(char)(e.Item2 & 255)}{(char)(e.Item3 >> 8)}{(char)(e.Item3 & 255)}"));
+        pdf.Append($"5 0 obj\n<< /Type /XRef /Size 8 /W [1 2 2] /Root 1 0 R /Info 7 0 R /Length {data.Length} >>\nstream\n{data}\nendstream\nendobj\nstartxref\n{xrefStream}\n%%EOF\n");
+        var input = Path.Combine(_dir, "in.pdf");
+        var output = Path.Combine(_dir, "out.pdf");
+        File.WriteAllBytes(input, latin1.GetBytes(pdf.ToString()));
+        using (var reader = DocLib.Instance.GetDocReader(input, new PageDimensions(1.0)))
+            Assert.Equal(1, reader.GetPageCount());
+
+        PdfSignatureStamp.CreateStampedPdf(input, output, WriteSignature(), 1, 0.1, 0.1, 0.5, 0.2, DateTimeOffset.Now);
+
+        var tail = latin1.GetString(File.ReadAllBytes(output)).Substring(pdf.Length);
+        Assert.Contains("/Contents [4 0 R 8 0 R]", tail);
+        Assert.Contains("/Size 9 ", tail);
     }
 
     [Theory]
