@@ -96,7 +96,8 @@ internal sealed class PanelConfig
     {
         // Clamp before writing so the saved file always holds values that reload unchanged.
         Normalize();
-        // Invariant formatting writes a negative Left or Top with the ASCII minus that ReadInt parses.
+        // Invariant formatting writes a negative Left or Top with the ASCII minus that ReadInt
+        // parses.
         File.WriteAllText(ConfigPath, FormattableString.Invariant($"""
 # SyveVio configuration
 DataSource={DataSource}
