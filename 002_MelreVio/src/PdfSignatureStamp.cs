@@ -42,10 +42,11 @@ internal static class PdfSignatureStamp
 
         var mask = BuildStampMask(signaturePath, pageBox, pageRotation, widthPercent, heightPercent, signedAt);
         var content = BuildStampContent(mask, pageBox, pageRotation, xPercent, yPercent, widthPercent, heightPercent);
-        // The new content stream takes the next free id after every parsed object and after the
-        // last trailer's /Size, which also counts objects kept in compressed object streams.
-        var size = FindLastMatch(text, @"/Size\s+(\d+)");
-        var contentId = Math.Max(objects.Keys.Max() + 1, size is "" ? 0 : int.Parse(size, CultureInfo.InvariantCulture));
+        // The new content stream takes the next free id after every parsed object and every
+        // trailer's /Size, which also counts objects kept in compressed object streams. The largest
+        // /Size is taken, since a linearized file ends with a small one.
+        var size = Regex.Matches(text, @"/Size\s+(\d+)").Cast<Match>().Select(match => int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture)).DefaultIfEmpty(0).Max();
+        var contentId = Math.Max(objects.Keys.Max() + 1, size);
         var pageBody = AddContentToPage(pageObject.Body, contentId);
         // Incremental updates append a fresh trailer, so the last match is the one in force. The
         // new trailer must repeat the same /Root.

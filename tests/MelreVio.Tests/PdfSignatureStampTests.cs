@@ -126,35 +126,19 @@ public sealed class PdfSignatureStampTests : IDisposable
     }
 
     [Fact]
-    public void StampTakesAnIdAboveTheObjectsOfACompressedObjectStream()
+    public void StampTakesAnIdAboveTheFirstPageTrailerOfALinearizedFile()
     {
-        // Objects 1 to 4 as in MinimalPdf, then object 6, an object stream holding the document
-        // information as object 7, and object 5, the cross-reference stream.
-        var latin1 = Encoding.GetEncoding(28591);
-        var pdf = new StringBuilder(latin1.GetString(MinimalPdf()));
-        pdf.Length = pdf.ToString().IndexOf("xref\n", StringComparison.Ordinal);
-        var offsets = Regex.Matches(pdf.ToString(), @"(?m)^\d+ 0 obj").Cast<Match>().Select(match => match.Index).ToList();
-        const string members = "7 0 << /Title (Finale) >>";
-        var objectStream = pdf.Length;
-        pdf.Append($"6 0 obj\n<< /Type /ObjStm /N 1 /First 4 /Length {members.Length} >>\nstream\n{members}\nendstream\nendobj\n");
-        var xrefStream = pdf.Length;
-        // Each entry is a type byte and two 2-byte fields: offset and generation, or, for type 2,
-        // the object stream and the index in it.
-        var entries = new[] { (0, 0, 65535) }.Concat(offsets.Select(offset => (1, offset, 0)))
-            .Concat(new[] { (1, xrefStream, 0), (1, objectStream, 0), (2, 6, 0) });
-        var data = string.Concat(entries.Select(e => $"{(char)e.Item1}{(char)(e.Item2 >> 8)}{(char)(e.Item2 & 255)}{(char)(e.Item3 >> 8)}{(char)(e.Item3 & 255)}"));
-        pdf.Append($"5 0 obj\n<< /Type /XRef /Size 8 /W [1 2 2] /Root 1 0 R /Info 7 0 R /Length {data.Length} >>\nstream\n{data}\nendstream\nendobj\nstartxref\n{xrefStream}\n%%EOF\n");
-        var input = Path.Combine(_dir, "in.pdf");
+        // Made by qpdf with object streams and linearization: the page tree, the font and the
+        // document information (9 to 11) sit in an object stream above the plain objects, the
+        // first-page trailer has /Size 12 and the one at the end /Size 2.
+        var input = Path.Combine(AppContext.BaseDirectory, "data", "linearized.pdf");
         var output = Path.Combine(_dir, "out.pdf");
-        File.WriteAllBytes(input, latin1.GetBytes(pdf.ToString()));
-        using (var reader = DocLib.Instance.GetDocReader(input, new PageDimensions(1.0)))
-            Assert.Equal(1, reader.GetPageCount());
 
         PdfSignatureStamp.CreateStampedPdf(input, output, WriteSignature(), 1, 0.1, 0.1, 0.5, 0.2, DateTimeOffset.Now);
 
-        var tail = latin1.GetString(File.ReadAllBytes(output)).Substring(pdf.Length);
-        Assert.Contains("/Contents [4 0 R 8 0 R]", tail);
-        Assert.Contains("/Size 9 ", tail);
+        var tail = Encoding.ASCII.GetString(File.ReadAllBytes(output)).Substring((int)new FileInfo(input).Length);
+        Assert.Contains("/Contents [7 0 R 12 0 R]", tail);
+        Assert.Contains("/Size 13 ", tail);
     }
 
     [Theory]
