@@ -156,9 +156,9 @@ internal static class PdfSignatureStamp
     private static PdfBox ResolvePageBox(Dictionary<int, PdfObject> objects, int pageId)
     {
         var current = pageId;
-        var safety = new HashSet<int>();
+        var visited = new HashSet<int>();
         // The walk follows /Parent because the box may be inherited. The set stops parent cycles.
-        while (safety.Add(current) && objects.TryGetValue(current, out var item))
+        while (visited.Add(current) && objects.TryGetValue(current, out var item))
         {
             var box = ParseBox(item.Body);
             if (box is not null) return box;
@@ -172,8 +172,8 @@ internal static class PdfSignatureStamp
     private static int ResolvePageRotation(Dictionary<int, PdfObject> objects, int pageId)
     {
         var current = pageId;
-        var safety = new HashSet<int>();
-        while (safety.Add(current) && objects.TryGetValue(current, out var item))
+        var visited = new HashSet<int>();
+        while (visited.Add(current) && objects.TryGetValue(current, out var item))
         {
             var match = Regex.Match(item.Body, @"/Rotate\s+(-?\d+)");
             if (match.Success && int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var rotation))
@@ -219,10 +219,10 @@ internal static class PdfSignatureStamp
         // For example, width 0.30 and height 0.10 of a square page give ratio 3, so height =
         // 1200/3 = 400 px. The 0.01 floor avoids division by zero.
         var visibleAspect = rotation is 90 or 270 ? page.Height / page.Width : page.Width / page.Height;
-        var pageToStampRatio = Math.Clamp(widthPercent * visibleAspect / Math.Max(0.01, heightPercent), 1.8, 8.0);
+        var stampAspect = Math.Clamp(widthPercent * visibleAspect / Math.Max(0.01, heightPercent), 1.8, 8.0);
         const int width = 1200;
         // The height is kept within 180-520 px, whatever the ratio.
-        var height = Math.Clamp((int)Math.Round(width / pageToStampRatio), 180, 520);
+        var height = Math.Clamp((int)Math.Round(width / stampAspect), 180, 520);
         using var image = new Bitmap(width, height, PixelFormat.Format32bppArgb);
         using var graphics = Graphics.FromImage(image);
         graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -560,18 +560,16 @@ internal static class PdfSignatureStamp
         // the page.
         if (Regex.IsMatch(body, @"/Contents\s*\[", RegexOptions.Singleline))
         {
-            var updated = Regex.Replace(body, @"/Contents\s*\[(.*?)\]", match =>
+            return Regex.Replace(body, @"/Contents\s*\[(.*?)\]", match =>
                 $"/Contents [{match.Groups[1].Value.Trim()} {contentRef}]", RegexOptions.Singleline);
-            return updated;
         }
 
         // A single contents reference is turned into an array that holds the old stream first,
         // then the new one.
         if (Regex.IsMatch(body, @"/Contents\s+\d+\s+\d+\s+R"))
         {
-            var updated = Regex.Replace(body, @"/Contents\s+(\d+\s+\d+\s+R)", match =>
+            return Regex.Replace(body, @"/Contents\s+(\d+\s+\d+\s+R)", match =>
                 $"/Contents [{match.Groups[1].Value} {contentRef}]", RegexOptions.Singleline);
-            return updated;
         }
 
         // With no /Contents at all, the entry goes before the last ">>" of the body.
@@ -610,10 +608,10 @@ internal static class PdfSignatureStamp
     private static double ParseDouble(string value) =>
         double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) ? number : 0;
 
-    private static double Clamp(double xPercent)
+    private static double Clamp(double fraction)
     {
-        if (double.IsNaN(xPercent) || double.IsInfinity(xPercent)) return 0;
-        return Math.Min(1, Math.Max(0, xPercent));
+        if (double.IsNaN(fraction) || double.IsInfinity(fraction)) return 0;
+        return Math.Min(1, Math.Max(0, fraction));
     }
 
     /// <summary>

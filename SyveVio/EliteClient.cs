@@ -692,8 +692,8 @@ internal sealed class EliteClient : IDisposable
                 ? GetByAlias(header, values, "Ecart1er", "Ecart 1er", "Gap1st", "Gap 1st", "Gap", "Ecart", "Diff")
                 : "";
             // Rows without a header are all treated as "STA" passings.
-            var pointOrBoucle = header.Count > 0 ? PassingDescriptor(header, values) : "STA";
-            var indexChrono = header.Count > 0
+            var point = header.Count > 0 ? PassingDescriptor(header, values) : "STA";
+            var chronoIndex = header.Count > 0
                 ? GetByAlias(header, values,
                     "IndexChronometre", "Index Chronometre", "Index chronometre", "Index chronometre.", "Index chronometre 1", "Index c", "Index c.", "Index c...", "Index ch", "Index ch.", "Index ch...",
                     "Idx chrono", "ID Chrono", "Index chrono", "Index Chrono", "Index chrono.",
@@ -727,7 +727,7 @@ internal sealed class EliteClient : IDisposable
                     ParseIntNullable(GetByAlias(header, values, "Lap", "Tour", "NbTour", "Nb. Tour", "Laps")),
                     ParseIntNullable(GetByAlias(header, values, "TotalNbTour", "Total Nb Tour", "Nb tr.", "Nb tr")))
                 : null;
-            var debugRawFields = $"{header.Count}:{line}";
+            var signature = $"{header.Count}:{line}";
 
             var passing = new PassingRow(
                 number,
@@ -736,11 +736,11 @@ internal sealed class EliteClient : IDisposable
                 DateTime.Now,
                 position,
                 gap,
-                pointOrBoucle,
+                point,
                 false,
                 lapNumber,
-                indexChrono,
-                debugRawFields);
+                chronoIndex,
+                signature);
             if (passing.Number.Length > 0 || passing.Name.Length > 0)
             {
                 _passings.Enqueue(passing);
@@ -930,7 +930,7 @@ internal sealed class EliteClient : IDisposable
                     JsonText(item, "timingChannel"), JsonText(item, "TimingChannel"),
                     JsonText(item, "location"), JsonText(item, "Location"),
                     JsonText(item, "image"));
-                var indexChronoText = FirstNonEmpty(
+                var chronoIndex = FirstNonEmpty(
                     JsonText(item, "indexChronometre"), JsonText(item, "IndexChronometre"),
                     JsonText(item, "Index Chronometre"), JsonText(item, "Index chronometre"), JsonText(item, "Index chronometre."), JsonText(item, "Index chronometre 1"),
                     JsonText(item, "indexChrono"), JsonText(item, "IndexChrono"),
@@ -992,7 +992,7 @@ internal sealed class EliteClient : IDisposable
                 // The signature falls back to id, and then to the raw JSON text. This gives the
                 // de-duplication below a stable key even for items without an id.
                 var signature = FirstNonEmpty(JsonText(item, "signature"), JsonText(item, "Signature"), JsonText(item, "id"), JsonText(item, "Id"), item.GetRawText());
-                candidates.Add(new PassingRow(number, name, lap, at.Value, position, gap, pointText, false, lapNumber, indexChronoText, signature));
+                candidates.Add(new PassingRow(number, name, lap, at.Value, position, gap, pointText, false, lapNumber, chronoIndex, signature));
             }
             // The synthetic row passings are used only when no candidates survived. The two
             // sources are never merged.

@@ -247,11 +247,11 @@ internal sealed class RelayController : IDisposable
     /// </summary>
     private static byte[] BuildFrame(int command, int address, int data)
     {
-        var stx = (byte)(command & 0xFF);
-        var addr = (byte)(address & 0xFF);
+        var commandByte = (byte)(command & 0xFF);
+        var addressByte = (byte)(address & 0xFF);
         var payload = (byte)(data & 0xFF);
-        var checksum = (byte)(stx ^ addr ^ payload);
-        return new[] { stx, addr, payload, checksum };
+        var checksum = (byte)(commandByte ^ addressByte ^ payload);
+        return new[] { commandByte, addressByte, payload, checksum };
     }
 
     /// <summary>
