@@ -321,7 +321,7 @@ internal sealed class OfficialResultsUploadDialog : Form
 
         if (isSignatureField)
         {
-            button.Text = L10n.Current == AppLanguage.English ? "PNG" : "PNG";
+            button.Text = "PNG";
             var signatureButtons = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill,
@@ -355,7 +355,7 @@ internal sealed class OfficialResultsUploadDialog : Form
 
     private void ChoosePdfFile()
     {
-        using var dialog = new OpenFileDialog { Filter = L10n.Current == AppLanguage.English ? "PDF (*.pdf)|*.pdf" : "PDF (*.pdf)|*.pdf", CheckFileExists = true };
+        using var dialog = new OpenFileDialog { Filter = "PDF (*.pdf)|*.pdf", CheckFileExists = true };
         if (dialog.ShowDialog(this) != DialogResult.OK)
         {
             return;

@@ -1,10 +1,3 @@
-using System.Net.Http;
-using System.Net.Http.Json;
-using System.Text.Json;
-using Docnet.Core;
-using Docnet.Core.Converters;
-using Docnet.Core.Models;
-
 namespace MelreVio
 {
     internal sealed class OfficialUploadTarget

@@ -1,9 +1,3 @@
-using System.Text.Json;
-using Docnet.Core;
-using Docnet.Core.Models;
-using System.Runtime.InteropServices;
-using System.Text.Json.Serialization;
-
 static class ApplicationConfiguration
 {
     /// <summary>

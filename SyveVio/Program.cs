@@ -1,5 +1,4 @@
 using System.Text;
-using System.IO.Ports;
 
 namespace SyveVio;
 
