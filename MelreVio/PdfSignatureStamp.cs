@@ -441,7 +441,7 @@ internal static class PdfSignatureStamp
     private static double Luminance(Color pixel) =>
         pixel.R * 0.2126 + pixel.G * 0.7152 + pixel.B * 0.0722;
 
-    private static RectangleF FitInside(Size imageSize, RectangleF bounds)
+    internal static RectangleF FitInside(Size imageSize, RectangleF bounds)
     {
         if (imageSize.Width <= 0 || imageSize.Height <= 0) return bounds;
         // The image keeps its aspect ratio and is centred. An empty size returns the bounds

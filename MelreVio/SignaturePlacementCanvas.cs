@@ -109,12 +109,7 @@ internal sealed class SignaturePlacementCanvas : Control
 
         var frame = FrameBounds(page);
         if (_signature is not null)
-        {
-            var scale = Math.Min(frame.Width / (float)_signature.Width, frame.Height / (float)_signature.Height);
-            var width = _signature.Width * scale;
-            var height = _signature.Height * scale;
-            graphics.DrawImage(_signature, frame.X + (frame.Width - width) / 2, frame.Y + (frame.Height - height) / 2, width, height);
-        }
+            graphics.DrawImage(_signature, PdfSignatureStamp.FitInside(_signature.Size, frame));
 
         using var fill = new SolidBrush(Color.FromArgb(40, 38, 215, 255));
         using var pen = new Pen(Color.FromArgb(38, 215, 255), 2F) { DashStyle = DashStyle.Dash };
