@@ -25,8 +25,10 @@ internal sealed class AppSettings
     public double LastOfficialSignatureWidth { get; set; } = 0.25;
     public double LastOfficialSignatureHeight { get; set; } = 0.08;
 
-    // The same folder as the drawn signature.
-    static string FolderName => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "EliteV3Uploader");
+    /// <summary>
+    /// The drawn signature is kept here too.
+    /// </summary>
+    internal static string FolderName => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "EliteV3Uploader");
     static string PathName => Path.Combine(FolderName, "settings.json");
 
     public static AppSettings Load()

@@ -378,7 +378,7 @@ internal sealed class OfficialResultsUploadDialog : Form
 
         // A drawn signature always goes to the same file, so each new drawing replaces the last
         // one.
-        var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PELDEVIK", "EliteV3Uploader");
+        var folder = AppSettings.FolderName;
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, "signature-dessinee.png");
         dialog.SaveSignature(path);
