@@ -200,6 +200,12 @@ internal static class PdfSignatureStamp
         };
     }
 
+    /// <summary>
+    /// A quarter turn swaps the page's width and height as the reader sees them.
+    /// </summary>
+    private static (double Width, double Height) VisibleSize(PdfBox page, int rotation) =>
+        rotation is 90 or 270 ? (page.Height, page.Width) : (page.Width, page.Height);
+
     private static PdfBox? ParseBox(string body)
     {
         // The first of /MediaBox or /CropBox in the body is used. Width and height are absolute,
@@ -218,8 +224,8 @@ internal static class PdfSignatureStamp
         // The bitmap aspect follows the placement box on the visible page but is limited to 1.8-8.
         // For example, width 0.30 and height 0.10 of a square page give ratio 3, so height =
         // 1200/3 = 400 px. The 0.01 floor avoids division by zero.
-        var visibleAspect = rotation is 90 or 270 ? page.Height / page.Width : page.Width / page.Height;
-        var stampAspect = Math.Clamp(widthPercent * visibleAspect / Math.Max(0.01, heightPercent), 1.8, 8.0);
+        var (visibleWidth, visibleHeight) = VisibleSize(page, rotation);
+        var stampAspect = Math.Clamp(widthPercent * (visibleWidth / visibleHeight) / Math.Max(0.01, heightPercent), 1.8, 8.0);
         const int width = 1200;
         // The height is kept within 180-520 px, whatever the ratio.
         var height = Math.Clamp((int)Math.Round(width / stampAspect), 180, 520);
@@ -499,8 +505,7 @@ internal static class PdfSignatureStamp
         double heightPercent)
     {
         rotation = NormalizeRotation(rotation);
-        var visibleWidth = rotation is 90 or 270 ? page.Height : page.Width;
-        var visibleHeight = rotation is 90 or 270 ? page.Width : page.Height;
+        var (visibleWidth, visibleHeight) = VisibleSize(page, rotation);
         var width = visibleWidth * Clamp(widthPercent);
         var height = visibleHeight * Clamp(heightPercent);
         var x = visibleWidth * Clamp(xPercent);
